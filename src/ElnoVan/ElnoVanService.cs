@@ -129,7 +129,7 @@ namespace ElnoVan
 
 	protected override string GetApiUrl()
         {
-            return "https://updates.vendor.example/api/";
+            return ConfigUtils.GetValue<string>("ApiUrl", "https://updates.vendor.example/api/");
         }
         /// <summary>
         /// Only the first configured installation is used; an empty section makes appSettings null

@@ -185,7 +185,7 @@ namespace VelneLor.Updater.WebComponents
         {
             try
             {
-                string url = "https://updates.vendor.example/api/";
+                string url = ConfigUtils.GetValue<string>("ApiUrl", "https://updates.vendor.example/api/");
                 using (HttpClient client = new HttpClient())
                 {
 
@@ -316,6 +316,7 @@ namespace VelneLor.Updater.WebComponents
 
                 Updater.UpdateStart += Updater_UpdateStart;
                 Updater.UpdateEnd += Updater_UpdateEnd;
+                Updater.NewLine += NewLine;
                 Updater.Start();
             }
             catch (Exception ex)
@@ -408,7 +409,7 @@ namespace VelneLor.Updater.WebComponents
 
                     using (HttpClient client = new HttpClient())
                     {
-                        client.BaseAddress = new Uri("https://updates.vendor.example/api/");
+                        client.BaseAddress = new Uri(ConfigUtils.GetValue<string>("ApiUrl", "https://updates.vendor.example/api/"));
                         // Machine name and the four version parts let the vendor record which
                         // station reached which version.
                         Result resultMsg = client.PostAsJsonAsync("WSMain/MarkAsUpdated", new WSMarkAsUpdatedMessage

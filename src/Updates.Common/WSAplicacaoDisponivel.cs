@@ -1,0 +1,7 @@
+namespace Updates.Common
+{
+    public class WSAplicacaoDisponivel
+    {
+        public string ApplicationName { get; set; }
+    }
+}
