@@ -36,7 +36,8 @@ namespace ElnoVan.Tests
         public void DoStart_ResolvesEachEstablishment_AndDoStopStopsAll()
         {
             DatabaseHelper database = new DatabaseHelper(ConfigUtils.getConnectionString("SIGE"));
-            database.ExecuteNonQuery("DELETE FROM corConfigParam WHERE Chave = 'EstabelecimentoUID'");
+            Action clearEstablishment = () => database.ExecuteNonQuery("DELETE FROM corConfigParam WHERE Chave = 'EstabelecimentoUID'");
+            clearEstablishment();
             Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             string shipped = File.ReadAllText(config.FilePath);
             UpdateInfoConfigSection section = (UpdateInfoConfigSection)config.GetSection("UpdateInfoConfigSection");
@@ -62,6 +63,7 @@ namespace ElnoVan.Tests
             finally
             {
                 File.WriteAllText(config.FilePath, shipped);
+                clearEstablishment();
             }
         }
 
