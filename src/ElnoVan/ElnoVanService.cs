@@ -149,7 +149,7 @@ namespace ElnoVan
             ElnoVan.Config.UpdateInfoConfigSection section =
                 ConfigurationManager.GetSection("UpdateInfoConfigSection") as ElnoVan.Config.UpdateInfoConfigSection;
             ElnoVan.Config.UpdateInfoConfig appSettings = section.Configs.Cast<ElnoVan.Config.UpdateInfoConfig>().FirstOrDefault();
-            return appSettings.EstablishmentUpdateUID;
+            return GetOrSaveEstablecimento(MicroIO.Core.Utils.ConfigUtils.getConnectionString(appSettings.DataBaseName), appSettings.EstablishmentUpdateUID);
         }
 
         /// <summary>

@@ -42,7 +42,10 @@ namespace ElnoVan.Tests
             string shipped = File.ReadAllText(config.FilePath);
             UpdateInfoConfigSection section = (UpdateInfoConfigSection)config.GetSection("UpdateInfoConfigSection");
             section.Configs.Remove(section.Configs.Cast<UpdateInfoConfig>().Single());
-            section.Configs.Add(server.Installation("configured", server.NewInstallation("configured"), "upd-service"));
+            // GetEstabelecimento resolves the first installation as read at start, so the first keeps that id.
+            UpdateInfoConfig first = server.Installation("configured", server.NewInstallation("configured"), "upd-service");
+            first.EstablishmentUpdateUID = StubServer.Establishment;
+            section.Configs.Add(first);
             section.Configs.Add(server.Installation("other", server.NewInstallation("other"), "upd-service"));
             config.Save();
             try
@@ -51,8 +54,8 @@ namespace ElnoVan.Tests
                 service.DoStart();
                 List<ValnotraWebUpdate> updaters = Field<List<ValnotraWebUpdate>>(service, "Updaters");
 
-                Assert.Equal("configured", database.ExecuteScalar("SELECT Valor FROM corConfigParam WHERE Chave = 'EstabelecimentoUID'"));
-                Assert.Equal(new[] { "configured", "configured" }, updaters.Select(p => p.EstablishmentUpdateUID));
+                Assert.Equal(StubServer.Establishment, database.ExecuteScalar("SELECT Valor FROM corConfigParam WHERE Chave = 'EstabelecimentoUID'"));
+                Assert.Equal(new[] { StubServer.Establishment, StubServer.Establishment }, updaters.Select(p => p.EstablishmentUpdateUID));
                 Assert.True(Field<System.Timers.Timer>(service, "watchDog").Enabled);
                 Assert.All(updaters, p => Assert.True(p.TimerIsRunning));
 
@@ -70,6 +73,7 @@ namespace ElnoVan.Tests
         [Fact]
         public void DoStart_AppliesOnlyTheServiceVersionOrderedForIt()
         {
+            DatabaseHelper database = new DatabaseHelper(ConfigUtils.getConnectionString("SIGE"));
             string applied = Path.Combine(StubServer.Output, "self-update.txt");
             string source = Path.Combine(server.Root, "self-update.txt");
             File.WriteAllText(source, "2.0.0.0");
@@ -82,9 +86,14 @@ namespace ElnoVan.Tests
 
                 server.WriteUpdate("updates", ServiceAppId, "2.0.0.0", "self-update.txt", source);
                 RunService(() => File.Exists(applied) && server.Received("POST /api/WSMain/MarkAsUpdated", ServiceAppId, "\"VersionMajor\":2"));
+
+                // The site id in the database, not the configured one, asks for the service's version.
+                database.ExecuteNonQuery("UPDATE corConfigParam SET Valor = 'ws-establishment' WHERE Chave = 'EstabelecimentoUID'");
+                RunService(() => server.Received("GetVersionToUpdateByApplication", "eUid=ws-establishment&applicationId=" + ServiceAppId));
             }
             finally
             {
+                database.ExecuteNonQuery("DELETE FROM corConfigParam WHERE Chave = 'EstabelecimentoUID'");
                 File.Delete(applied);
                 Directory.Delete(Path.Combine(server.Root, "data", "updates"), true);
             }
@@ -108,23 +117,32 @@ namespace ElnoVan.Tests
         public void WatchDog_RestartsFailedAndStaleInstallations()
         {
             List<ValnotraWebUpdate> list = new List<ValnotraWebUpdate>();
-            ValnotraWebUpdate failed = new ValnotraWebUpdate(server.Installation("later", Path.Combine(server.Root, "later"), "upd-watch"), list);
-            failed.Start();
+            string missingFile = Path.Combine(server.NewInstallation("missing"), "bin", "SIGECasa.dll");
+            File.Move(missingFile, missingFile + ".old");
+            ValnotraWebUpdate missing = new ValnotraWebUpdate(server.Installation("missing", Path.Combine(server.Root, "missing"), "upd-watch"), list);
+            missing.Start();
+            string unversionedFile = Path.Combine(server.NewInstallation("unversioned"), "bin", "SIGECasa.dll");
+            File.Move(unversionedFile, unversionedFile + ".old");
+            File.WriteAllText(unversionedFile, "");
+            ValnotraWebUpdate unversioned = new ValnotraWebUpdate(server.Installation("unversioned", Path.Combine(server.Root, "unversioned"), "upd-watch"), list);
+            unversioned.Start();
             ValnotraWebUpdate stale = new ValnotraWebUpdate(server.Installation("stale", server.NewInstallation("stale"), "upd-watch"), list);
-            File.Delete(Path.Combine(server.Root, "stale", "bin", "SIGECasa.dll"));
             stale.Start();
-            Assert.False(failed.ContainsUpdater);
-            Assert.False(stale.TimerIsRunning);
-            server.NewInstallation("later");
+            StubServer.Wait(() => stale.LastUpdateCheck > DateTime.MinValue);
+            stale.Stop();
+            typeof(UpdateServicesUpdateController).GetProperty("LastUpdateCheck").SetValue(stale.Updater, DateTime.Now.AddHours(-2));
+            Assert.False(missing.ContainsUpdater);
+            Assert.False(unversioned.ContainsUpdater);
+            File.Move(missingFile + ".old", missingFile);
+            File.Delete(unversionedFile);
+            File.Move(unversionedFile + ".old", unversionedFile);
             ElnoVanService service = new ElnoVanService();
-            Field<List<ValnotraWebUpdate>>(service, "Updaters").AddRange(new[] { failed, stale });
+            Field<List<ValnotraWebUpdate>>(service, "Updaters").AddRange(new[] { missing, unversioned, stale });
 
             typeof(ElnoVanService).GetMethod("WatchDog_Elapsed", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { null, null });
 
-            Assert.True(failed.TimerIsRunning);
-            Assert.True(stale.TimerIsRunning);
-            failed.Stop();
-            stale.Stop();
+            Assert.All(new[] { missing, unversioned, stale }, p => Assert.True(p.TimerIsRunning));
+            Array.ForEach(new[] { missing, unversioned, stale }, p => p.Stop());
         }
 
         [Fact]

@@ -27,8 +27,8 @@ namespace MicroIOAutoUpdatesService.WebService
         static void LogInfo(string format, params object[] args)
         {
             // string.Format is run on the caller's text, so a message that already has braces in
-            // it and no args can throw a FormatException; callers that concatenate server messages
-            // into the format string share this risk.
+            // it and no args can throw a FormatException; server messages are therefore passed as
+            // args, not concatenated into the format string.
             Log.Info(string.Join("|", new string[] { "WSHandler", string.Format(format, args) }));
         }
 
@@ -183,7 +183,7 @@ namespace MicroIOAutoUpdatesService.WebService
 
                         if (!r.Ok)
                         {
-                            LogError("GetApplicationsInfoList -> " + r.Message);
+                            LogError("GetApplicationsInfoList -> {0}", r.Message);
                             return new List<WSAplicacaoDisponivel>();
                         }
 
@@ -254,13 +254,13 @@ namespace MicroIOAutoUpdatesService.WebService
 
                         if (!needsToBeUpdated.Ok)
                         {
-                            LogTrace("CheckApplicationNeedsToBeUpdated({0}) -> " + needsToBeUpdated.Message, applicationName);
+                            LogTrace("CheckApplicationNeedsToBeUpdated({0}) -> {1}", applicationName, needsToBeUpdated.Message);
                             return false;
                         }
 
                         if (!string.IsNullOrEmpty(needsToBeUpdated.Message))
                         {
-                            LogTrace("CheckApplicationNeedsToBeUpdated({0}) -> " + needsToBeUpdated.Message, applicationName);
+                            LogTrace("CheckApplicationNeedsToBeUpdated({0}) -> {1}", applicationName, needsToBeUpdated.Message);
                         }
 
                         // Any successful reply whose Result is Ok means an update is needed; a
@@ -325,13 +325,13 @@ namespace MicroIOAutoUpdatesService.WebService
 
                     if (!needsToBeUpdated.Ok)
                     {
-                        LogTrace("GetVersionToUpdateApplicationAsync({0}) -> " + needsToBeUpdated.Message, applicationName);
+                        LogTrace("GetVersionToUpdateApplicationAsync({0}) -> {1}", applicationName, needsToBeUpdated.Message);
                         return null;
                     }
 
                     if (!string.IsNullOrEmpty(needsToBeUpdated.Message))
                     {
-                        LogTrace("GetVersionToUpdateApplicationAsync({0}) -> " + needsToBeUpdated.Message, applicationName);
+                        LogTrace("GetVersionToUpdateApplicationAsync({0}) -> {1}", applicationName, needsToBeUpdated.Message);
                     }
 
                     // May still be null if the server answers Ok without a version.

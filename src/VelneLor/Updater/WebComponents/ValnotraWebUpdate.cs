@@ -304,11 +304,12 @@ namespace VelneLor.Updater.WebComponents
                 Updater.StartCheck += Updater_StartCheck;
 
                 // An unknown Tipo gives an empty file name, so the path is just the bin folder and
-                // File.Exists fails, stopping Start before the timer runs.
+                // File.Exists fails, stopping Start before the timer runs and leaving Updater null.
                 string fileToCheck = Path.Combine(Config.Folder, "bin", GetFileNameToCheckVersion(Config.Tipo));
                 if (!File.Exists(fileToCheck))
                 {
                     Log.Error("File:" + fileToCheck + " dont exists");
+                    Updater = null;
                     return;
                 }
                 Updater.Version = new System.Version(FileVersionInfo.GetVersionInfo(fileToCheck).FileVersion);
@@ -321,6 +322,7 @@ namespace VelneLor.Updater.WebComponents
             }
             catch (Exception ex)
             {
+                Updater = null;
                 LogErrorException(ex, "On StartUpdater");
             }
         }
@@ -443,7 +445,7 @@ namespace VelneLor.Updater.WebComponents
             }
             else
             {
-                LogError("Update End UNSUCCESSFULLY-> Ok:{0}, Message:{1}, Version:{2}", ok, message, version.Major, version.Minor, version.Build, version.Revision);
+                LogError("Update End UNSUCCESSFULLY-> Ok:{0}, Message:{1}, Version:{2}", ok, message, version);
             }
             // Updater processes are only killed when none of the shared installations reports
             // IsRunning, so a parallel update is not cut off.
