@@ -170,9 +170,9 @@ namespace MicroIOAutoUpdatesService.WebService
                     {
                         response = hc.GetAsync(wsUrl).Result;
                     }
-                    catch (Exception asd)
+                    catch (Exception ex)
                     {
-                        Log.Debug("GetAsync" + asd.ToString());
+                        Log.Debug("GetAsync" + ex.ToString());
                     }
 
                     // response stays null when GetAsync throws, so this line then throws a

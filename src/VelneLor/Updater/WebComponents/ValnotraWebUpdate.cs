@@ -181,7 +181,7 @@ namespace VelneLor.Updater.WebComponents
         /// Failures, including a non-success status or an Ok=false result, are only logged; sending
         /// a progress line never throws to the caller.
         /// </summary>
-        private void SendLog(string v)
+        private void SendLog(string line)
         {
             try
             {
@@ -192,7 +192,7 @@ namespace VelneLor.Updater.WebComponents
                     client.BaseAddress = new Uri(url);
                     // The string is posted as a JSON body, and the site identifier travels in the
                     // query string.
-                    HttpResponseMessage response = client.PostAsJsonAsync("WSMain/UpdateLog?estabelecimentoUID=" + Config.EstablishmentUpdateUID, v).Result;
+                    HttpResponseMessage response = client.PostAsJsonAsync("WSMain/UpdateLog?estabelecimentoUID=" + Config.EstablishmentUpdateUID, line).Result;
                     response.EnsureSuccessStatusCode();
                     var msg = response.Content.ReadAsAsync<Result>().Result;
                     if (!msg.Ok)
@@ -384,7 +384,7 @@ namespace VelneLor.Updater.WebComponents
         /// Refreshes the stored version from the installed file, reports success, then kills
         /// updater processes when no installation is still updating.
         /// </summary>
-        private void Updater_UpdateEnd(bool ok, string message, Version version, string msg2)
+        private void Updater_UpdateEnd(bool ok, string message, Version version, string detail)
         {
             //Double clear update state
             Updater.mUpdateProcessState = UpdateServicesUpdateController.UpdateProcessState.None;
