@@ -396,9 +396,7 @@ namespace MicroIOAutoUpdatesService.WebService
             var serverMicroIOUpdatesUrl = ConfigUtils.GetValue<string>("ServerMicroIOUpdatesUrl", "https://updates.example/");
 
 
-            var client = new HttpClient() { BaseAddress = new Uri(serverMicroIOUpdatesUrl) };
-
-            using (client)
+            using (var client = new HttpClient() { BaseAddress = new Uri(serverMicroIOUpdatesUrl) })
             {
                 HttpResponseMessage response = client.PostAsync(
                     "api/WSMain/QueryEstabelecimentoMarcarComoExecutada?ID=" + ID.ToString() + "&Ok=" + Ok.ToString().ToLower(), result, new JsonMediaTypeFormatter()).Result;
@@ -417,9 +415,7 @@ namespace MicroIOAutoUpdatesService.WebService
             var serverMicroIOUpdatesUrl = ConfigUtils.GetValue<string>("ServerMicroIOUpdatesUrl", "https://updates.example/");
 
 
-            var client = new HttpClient() { BaseAddress = new Uri(serverMicroIOUpdatesUrl) };
-
-            using (client)
+            using (var client = new HttpClient() { BaseAddress = new Uri(serverMicroIOUpdatesUrl) })
             {
                 HttpResponseMessage response = client.PostAsync(
                     "api/WSMain/TaskEstabelecimentoMarcarComoExecutada?ID=" + ID.ToString() + "&Ok=" + Ok.ToString().ToLower(), result, new JsonMediaTypeFormatter()).Result;

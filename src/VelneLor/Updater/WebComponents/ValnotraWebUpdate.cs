@@ -258,7 +258,7 @@ namespace VelneLor.Updater.WebComponents
                 else
                 {
 
-                    System.Configuration.Configuration config = OpenConfigFile();
+                    OpenConfigFile();
                 }
 
 
@@ -485,8 +485,7 @@ namespace VelneLor.Updater.WebComponents
         {
             ExeConfigurationFileMap configFileMap = new ExeConfigurationFileMap();
             configFileMap.ExeConfigFilename = mainConfigFile;
-            System.Configuration.Configuration config = ConfigurationManager.OpenMappedExeConfiguration(configFileMap, ConfigurationUserLevel.None);
-            return config;
+            return ConfigurationManager.OpenMappedExeConfiguration(configFileMap, ConfigurationUserLevel.None);
         }
         #endregion
 
